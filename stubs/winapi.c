@@ -24,7 +24,7 @@ struct Node {
 };
 typedef struct {
     char *path; unsigned char *b; long len;
-    long pe, opt, sec; int nSec, rsrc;
+    long pe, opt, sec, dd; int nSec, rsrc;   /* dd: the data directories */
     Node root;
 } Update;
 
@@ -126,15 +126,14 @@ void *BeginUpdateResource(const uint16_t *fileName, int deleteExisting)
         u->pe = rd32(u->b + 60);
         if (u->pe > 0 && u->pe + 24 <= u->len && rd32(u->b + u->pe) == 0x4550) {
             uint16_t magic;
-            long dd;
             u->opt = u->pe + 24; u->nSec = rd16(u->b + u->pe + 6);
             u->sec = u->opt + rd16(u->b + u->pe + 20);
             magic = u->opt + 2 <= u->len ? rd16(u->b + u->opt) : 0;
-            dd = u->opt + (magic == 0x20B ? 112 : 96);
+            u->dd = u->opt + (magic == 0x20B ? 112 : 96);
             /* The resource section is the one that starts at the resource directory's RVA. */
-            if ((magic == 0x10B || magic == 0x20B) && dd + 24 <= u->len && u->sec + 40L * u->nSec <= u->len)
+            if ((magic == 0x10B || magic == 0x20B) && u->dd + 24 <= u->len && u->sec + 40L * u->nSec <= u->len)
                 for (int i = 0; i < u->nSec; i++)
-                    if (rd32(u->b + dd + 16) && rd32(secHdr(u, i) + 12) == rd32(u->b + dd + 16) && rd32(secHdr(u, i) + 20)) u->rsrc = i;
+                    if (rd32(u->b + u->dd + 16) && rd32(secHdr(u, i) + 12) == rd32(u->b + u->dd + 16) && rd32(secHdr(u, i) + 20)) u->rsrc = i;
         }
     }
     if (u->rsrc < 0 || (!deleteExisting && readDir(u, &u->root, 0, 0) < 0)) { freeUpdate(u); errno = ENOEXEC; return NULL; }
@@ -237,7 +236,7 @@ static int writeFile(Update *u)
     uint32_t sz[4] = { 0, 0, 0, 0 }, fileAlign = rd32(b + u->opt + 36), sectAlign = rd32(b + u->opt + 32);
     uint32_t va = rd32(rs + 12), oldRaw = rd32(rs + 16), ptr = rd32(rs + 20), total, newRaw;
     int64_t vaDelta, rawDelta;
-    long dd = u->opt + (rd16(b + u->opt) == 0x20B ? 112 : 96), nDirs = rd32(dd - 4 + b), imageEnd = 0;
+    long dd = u->dd, nDirs = rd32(b + dd - 4), imageEnd = 0;
     Out o;
     FILE *f;
     measure(&u->root, 0, sz);
@@ -265,9 +264,10 @@ static int writeFile(Update *u)
     if (rd32(b + u->pe + 12) > ptr) wr32(b + u->pe + 12, rd32(b + u->pe + 12) + rawDelta);
     wr32(rs + 8, total); wr32(rs + 16, newRaw);
     wr32(b + dd + 16, va); wr32(b + dd + 20, total);
-    for (int j = 0; j < u->nSec; j++)
-        if (alignUp(rd32(secHdr(u, j) + 12) + secSpan(secHdr(u, j)), sectAlign) > imageEnd)
-            imageEnd = alignUp(rd32(secHdr(u, j) + 12) + secSpan(secHdr(u, j)), sectAlign);
+    for (int j = 0; j < u->nSec; j++) {
+        long end = alignUp(rd32(secHdr(u, j) + 12) + secSpan(secHdr(u, j)), sectAlign);
+        if (end > imageEnd) imageEnd = end;
+    }
     wr32(b + u->opt + 56, imageEnd);
     if (!(f = fopen(u->path, "wb"))) { free(o.b); return 0; }
     fwrite(b, 1, ptr, f);
