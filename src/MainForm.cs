@@ -70,9 +70,18 @@ namespace PatchTool
             Invalidate();
         }
 
+        /// <summary>
+        /// Warns and returns true while no skin is open, for the buttons that need one.
+        /// </summary>
+        bool NoSkin()
+        {
+            if (fileBytes == null) DarkMsg.Show(this, "还没有打开皮肤", "请先点「打开皮肤」选一个 .kxl 文件。", MsgKind.Warn);
+            return fileBytes == null;
+        }
+
         void OpenBitmaps()
         {
-            if (fileBytes == null) { DarkMsg.Show(this, "还没有打开皮肤", "请先点「打开皮肤」选一个 .kxl 文件。", MsgKind.Warn); return; }
+            if (NoSkin()) return;
             using (BitmapForm f = new BitmapForm(filePath, fileBytes))
             {
                 f.ShowDialog(this);
@@ -84,7 +93,7 @@ namespace PatchTool
 
         void SaveAs()
         {
-            if (fileBytes == null) { DarkMsg.Show(this, "还没有打开皮肤", "请先点「打开皮肤」选一个 .kxl 文件。", MsgKind.Warn); return; }
+            if (NoSkin()) return;
             SaveFileDialog sfd = new SaveFileDialog();
             sfd.FileName = Path.GetFileNameWithoutExtension(filePath) + "_new.kxl";
             sfd.Filter = "皮肤文件|*.kxl|所有文件|*.*";
