@@ -301,8 +301,8 @@ namespace PatchTool
 
         /// <summary>
         /// Guards against an index outside entries, then prepends a BITMAPFILEHEADER: "BM", total
-        /// size, two reserved shorts and a pixel offset of 54 (14 + 40-byte info header). For
-        /// example, a 1,240-byte DIB gives a declared size of 1,254.
+        /// size, two reserved shorts and the pixel offset from PixelOffset. For example, a
+        /// 1,240-byte DIB gives a declared size of 1,254.
         /// </summary>
         void ShowSelected()
         {
@@ -313,7 +313,7 @@ namespace PatchTool
                 MemoryStream bmp = new MemoryStream();
                 BinaryWriter bw = new BinaryWriter(bmp);
                 bw.Write((byte)0x42); bw.Write((byte)0x4D);
-                bw.Write(e.data.Length + 14); bw.Write((short)0); bw.Write((short)0); bw.Write(54);
+                bw.Write(e.data.Length + 14); bw.Write((short)0); bw.Write((short)0); bw.Write(PixelOffset(e.data));
                 bw.Write(e.data);
                 bw.Flush();
                 // The decoded image is copied into a new Bitmap because GDI+ images from
@@ -328,6 +328,23 @@ namespace PatchTool
                 infoText = "预览失败：" + ex.Message;
             }
             Invalidate();
+        }
+
+        /// <summary>
+        /// Where the pixels start in a BMP built from this DIB: the 14-byte file header, the info
+        /// header (40 bytes, or 108/124 for V4/V5), then the colour table. A 12-byte core header
+        /// has three-byte entries; otherwise entries are four bytes, biClrUsed of them or 2^bits
+        /// up to 8 bits, and BI_BITFIELDS after a 40-byte header adds three masks. For example,
+        /// an 8-bit DIB with a full palette gives 14 + 40 + 1,024 = 1,078.
+        /// </summary>
+        static int PixelOffset(byte[] dib)
+        {
+            int size = BitConverter.ToInt32(dib, 0);
+            if (size == 12) return 14 + 12 + (BitConverter.ToInt16(dib, 10) <= 8 ? 3 << BitConverter.ToInt16(dib, 10) : 0);
+            int bits = BitConverter.ToInt16(dib, 14), used = BitConverter.ToInt32(dib, 32);
+            int colours = used != 0 ? used : (bits <= 8 ? 1 << bits : 0);
+            if (size == 40 && BitConverter.ToInt32(dib, 16) == 3) colours += 3;
+            return 14 + size + colours * 4;
         }
 
         /// <summary>
@@ -400,7 +417,8 @@ namespace PatchTool
             // Read straight after UpdateResource, before EndUpdateResource can overwrite the
             // thread's last error.
             int err = Marshal.GetLastWin32Error();
-            EndUpdateResource(hUpd, false);
+            // A failed commit leaves the temp copy unchanged, so it counts as a failed replace.
+            if (!EndUpdateResource(hUpd, false) && ok) { ok = false; err = Marshal.GetLastWin32Error(); }
             if (!ok)
             {
                 MainForm.QuietDelete(tmp);
@@ -548,7 +566,7 @@ namespace PatchTool
                 IntPtr rtBitmap = new IntPtr(2);
                 ok = UpdateResource(hUpd, rtBitmap, new IntPtr(curId), (ushort)curLang, null, 0);
                 err = Marshal.GetLastWin32Error();
-                EndUpdateResource(hUpd, false);
+                if (!EndUpdateResource(hUpd, false) && ok) { ok = false; err = Marshal.GetLastWin32Error(); }
             }
             if (!ok)
             {
@@ -616,7 +634,7 @@ namespace PatchTool
                 MemoryStream bmp = new MemoryStream();
                 BinaryWriter bw = new BinaryWriter(bmp);
                 bw.Write((byte)0x42); bw.Write((byte)0x4D);
-                bw.Write(e.data.Length + 14); bw.Write((short)0); bw.Write((short)0); bw.Write(54);
+                bw.Write(e.data.Length + 14); bw.Write((short)0); bw.Write((short)0); bw.Write(PixelOffset(e.data));
                 bw.Write(e.data);
                 bw.Flush();
                 using (Image img = Image.FromStream(new MemoryStream(bmp.ToArray())))
