@@ -90,11 +90,11 @@ namespace PatchTool
             Controls.Add(pic);
 
             var btnReplace = new FlatButton(BtnKind.Primary, "替换为新图片");
-            btnReplace.BackColor = Theme.BgFor(548, 596); btnReplace.SetBounds(256, 528, 183, 40); btnReplace.Click += delegate { ReplaceSelected(); }; Controls.Add(btnReplace);
+            btnReplace.BackColor = Theme.BgFor(548, HH); btnReplace.SetBounds(256, 528, 183, 40); btnReplace.Click += delegate { ReplaceSelected(); }; Controls.Add(btnReplace);
             var btnExport = new FlatButton(BtnKind.Ghost, "导出选中位图");
-            btnExport.BackColor = Theme.BgFor(548, 596); btnExport.SetBounds(455, 528, 183, 40); btnExport.Click += delegate { ExportSelected(); }; Controls.Add(btnExport);
+            btnExport.BackColor = Theme.BgFor(548, HH); btnExport.SetBounds(455, 528, 183, 40); btnExport.Click += delegate { ExportSelected(); }; Controls.Add(btnExport);
             var btnDelete = new FlatButton(BtnKind.Danger, "删除位图");
-            btnDelete.BackColor = Theme.BgFor(548, 596); btnDelete.SetBounds(654, 528, 183, 40); btnDelete.Click += delegate { DeleteSelected(); }; Controls.Add(btnDelete);
+            btnDelete.BackColor = Theme.BgFor(548, HH); btnDelete.SetBounds(654, 528, 183, 40); btnDelete.Click += delegate { DeleteSelected(); }; Controls.Add(btnDelete);
             btnClose = new FlatButton(BtnKind.Ghost, "关闭"); btnClose.BackColor = Theme.BgFor(29, 58); btnClose.SetBounds(744, 13, 90, 32);
             btnClose.Click += delegate { Close(); };
             Controls.Add(btnClose);
