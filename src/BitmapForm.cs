@@ -255,7 +255,7 @@ namespace PatchTool
                 // buffer.
                 if (e + 8 > b.Length) return;
                 int nameOrId = BitConverter.ToInt32(b, e);
-                int dataOffRel = (int)BitConverter.ToUInt32(b, e + 4);
+                int dataOffRel = BitConverter.ToInt32(b, e + 4);
                 if (level == 0)
                 {
                     // Only resource type 2 (bitmaps) is followed; every other type is skipped.
@@ -359,7 +359,6 @@ namespace PatchTool
             ofd.Filter = "图片|*.png;*.jpg;*.jpeg;*.bmp;*.gif";
             ofd.Title = "选择用来替换的图片";
             if (ofd.ShowDialog() != DialogResult.OK) return;
-            string imgPath = ofd.FileName;
             BmpEntry e = entries[list.SelectedIndex];
             byte[] newDib;
             bool hadAlpha = false;
@@ -368,7 +367,7 @@ namespace PatchTool
             {
                 // FromFile keeps the source file locked until the image is disposed, so it lives
                 // only inside this using block.
-                using (Image src = Image.FromFile(imgPath))
+                using (Image src = Image.FromFile(ofd.FileName))
                 {
                     srcW = src.Width; srcH = src.Height;
                     hadAlpha = HasRealAlpha(src);
@@ -410,10 +409,9 @@ namespace PatchTool
                 return;
             }
             IntPtr rtBitmap = new IntPtr(2);
-            IntPtr rtId = new IntPtr(e.id);
             // Reusing the entry's type, id and language replaces the existing data instead of
             // adding a second language variant.
-            bool ok = UpdateResource(hUpd, rtBitmap, rtId, (ushort)e.langId, newDib, (uint)newDib.Length);
+            bool ok = UpdateResource(hUpd, rtBitmap, new IntPtr(e.id), (ushort)e.langId, newDib, (uint)newDib.Length);
             // Read straight after UpdateResource, before EndUpdateResource can overwrite the
             // thread's last error.
             int err = Marshal.GetLastWin32Error();
@@ -432,8 +430,6 @@ namespace PatchTool
             finally { MainForm.QuietDelete(tmp); }
             fileBytes = result;
             SelectedBytes = fileBytes;
-            // Kept before LoadBitmaps because the reload replaces entries with new objects.
-            int curId = e.id;
             LoadBitmaps();
             // Reselects the first entry with the replaced id, whatever its language.
             for (int i = 0; i < list.Items.Count; i++)
@@ -441,7 +437,7 @@ namespace PatchTool
                 if (list.Items[i].Tag != null)
                 {
                     BmpEntry be = (BmpEntry)list.Items[i].Tag;
-                    if (be.id == curId) { list.SelectedIndex = i; break; }
+                    if (be.id == e.id) { list.SelectedIndex = i; break; }
                 }
             }
             ShowSelected();
@@ -452,7 +448,7 @@ namespace PatchTool
             // replacement.
             if (srcW != e.width || srcH != e.height)
                 extra += "\n\n新图 " + srcW + " × " + srcH + "，原位图 " + e.width + " × " + e.height + "。调音台里会按它自己的位置显示，尺寸差太多可能被拉伸或裁掉。";
-            DarkMsg.Show(this, "替换成功", "位图 #" + curId + " 已替换（" + newDib.Length + " 字节）。" + extra + "\n\n回到主窗口点「开始替换并另存为」保存成文件。", MsgKind.Ok);
+            DarkMsg.Show(this, "替换成功", "位图 #" + e.id + " 已替换（" + newDib.Length + " 字节）。" + extra + "\n\n回到主窗口点「开始替换并另存为」保存成文件。", MsgKind.Ok);
         }
 
         /// <summary>
