@@ -5,7 +5,7 @@
  * header in front of the stored DIB. Replace and delete write the current bytes to a temp file and
  * change one resource there through the Win32 resource-update calls. They then read the file back,
  * trim trailing zero padding and reload the list from the new bytes. fileBytes is the copy every
- * action starts from, and SelectedBytes hands the changed copy back to the caller.
+ * action starts from, and ChangedBytes hands the changed copy back to the caller.
  */
 using System;
 using System.Collections.Generic;
@@ -32,7 +32,7 @@ namespace PatchTool
         /// Stays null until a replace or delete succeeds; after that it points at the same array as
         /// fileBytes, or at the restored bytes when a delete is rolled back.
         /// </summary>
-        public byte[] SelectedBytes;
+        public byte[] ChangedBytes;
         /// <summary>
         /// id is the resource name id from the second directory level and langId the language id
         /// from the third. data is the resource payload, which starts with a BITMAPINFOHEADER, and
@@ -429,7 +429,7 @@ namespace PatchTool
             catch (Exception ex) { MainForm.QuietDelete(tmp); DarkMsg.Show(this, "读取结果失败", ex.Message, MsgKind.Error); return; }
             finally { MainForm.QuietDelete(tmp); }
             fileBytes = result;
-            SelectedBytes = fileBytes;
+            ChangedBytes = fileBytes;
             LoadBitmaps();
             // Reselects the first entry with the replaced id, whatever its language.
             for (int i = 0; i < list.Items.Count; i++)
@@ -573,7 +573,7 @@ namespace PatchTool
             try
             {
                 fileBytes = TrimZeroTail(File.ReadAllBytes(tmp));
-                SelectedBytes = fileBytes;
+                ChangedBytes = fileBytes;
             }
             catch (Exception ex)
             {
@@ -586,13 +586,13 @@ namespace PatchTool
             LoadBitmaps();
             int remain = 0;
             // Counts entries still matching both id and language; any match means the resource
-            // survived, so fileBytes and SelectedBytes are reset to the pre-delete copy.
+            // survived, so fileBytes and ChangedBytes are reset to the pre-delete copy.
             for (int i = 0; i < entries.Count; i++)
                 if (entries[i].id == curId && entries[i].langId == curLang) remain++;
             if (remain > 0)
             {
                 fileBytes = beforeBytes;
-                SelectedBytes = beforeBytes;
+                ChangedBytes = beforeBytes;
                 LoadBitmaps();
                 DarkMsg.Show(this, "删除未生效", "资源仍然留在文件里，已还原改动。", MsgKind.Error);
                 return;

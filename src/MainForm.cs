@@ -85,8 +85,8 @@ namespace PatchTool
             using (BitmapForm f = new BitmapForm(filePath, fileBytes))
             {
                 f.ShowDialog(this);
-                // SelectedBytes stays null when nothing was replaced or deleted.
-                if (f.SelectedBytes != null) { fileBytes = f.SelectedBytes; changed = true; }
+                // ChangedBytes stays null when nothing was replaced or deleted.
+                if (f.ChangedBytes != null) { fileBytes = f.ChangedBytes; changed = true; }
             }
             Invalidate();
         }

@@ -246,7 +246,7 @@ namespace PatchTool.Tests
             Assert.Contains("新图 100 × 40，原位图 20 × 10", note);
             Assert.DoesNotContain("透明", note);
             Assert.Equal(2, List(f).SelectedIndex);
-            byte[] after = f.SelectedBytes;
+            byte[] after = f.ChangedBytes;
             AssertLayout(after);
             var was = Resources(before); var now = Resources(after);
             byte[] dib = now["2/4/2052"];
@@ -272,13 +272,13 @@ namespace PatchTool.Tests
             var f = Manager(before);
             answers.Enqueue(Cancel);
             Click(f, "删除位图");
-            Assert.Null(f.SelectedBytes);
+            Assert.Null(f.ChangedBytes);
             answers.Enqueue(Ok); answers.Enqueue(Ok);
             Click(f, "删除位图");
-            var was = Resources(before); var now = Resources(f.SelectedBytes);
+            var was = Resources(before); var now = Resources(f.ChangedBytes);
             Assert.True(was.Remove("2/1/2052"));
             Assert.Equal(was, now);
-            AssertLayout(f.SelectedBytes);
+            AssertLayout(f.ChangedBytes);
 
             f = Manager(File.ReadAllBytes(Fixture("skin64.kxl")));
             answers.Enqueue(Ok); answers.Enqueue(Ok);
@@ -291,7 +291,7 @@ namespace PatchTool.Tests
             Click(f, "删除位图");
             Assert.Equal(BtnKind.Danger, kind);
             Assert.Empty(List(f).Items);
-            Assert.Equal(new[] { "10/LOGO/2052" }, Resources(f.SelectedBytes).Keys);
+            Assert.Equal(new[] { "10/LOGO/2052" }, Resources(f.ChangedBytes).Keys);
         }
     }
 }
